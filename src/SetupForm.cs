@@ -120,8 +120,7 @@ internal sealed class SetupForm : Form
         using var dlg = new FolderBrowserDialog
         {
             Description = "选择安装位置",
-            SelectedPath = Directory.Exists(_dirBox.Text) ? _dirBox.Text : InstallInfo.DefaultInstallDir,
-            UseDescriptionForTitle = true
+            SelectedPath = Directory.Exists(_dirBox.Text) ? _dirBox.Text : InstallInfo.DefaultInstallDir
         };
         if (dlg.ShowDialog(this) == DialogResult.OK) _dirBox.Text = dlg.SelectedPath;
     }

@@ -17,7 +17,15 @@ internal static class ShellLink
         object? shell = null;
         try
         {
-            var wshType = Type.GetTypeFromProgID("WScript.Shell")
+            Type? wshType;
+            try { wshType = Type.GetTypeFromProgID("WScript.Shell"); }
+            // Mono 没有 COM：改用本程序里标着 [ProgId("WScript.Shell")] 的类
+            catch (NotImplementedException)
+            {
+                wshType = Array.Find(typeof(ShellLink).Assembly.GetTypes(),
+                    x => x.GetCustomAttribute<ProgIdAttribute>()?.Value == "WScript.Shell");
+            }
+            wshType = wshType
                 ?? throw new InvalidOperationException("系统缺少 WScript.Shell，无法创建快捷方式");
             shell = Activator.CreateInstance(wshType);
             // CreateShortcut only prepares the object in memory; nothing is written until Save
