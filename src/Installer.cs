@@ -80,13 +80,13 @@ internal static class Installer
         log?.Invoke("程序文件已解压到 " + opt.Dir);
 
         // 2) 放置卸载程序
-        using (Stream? setupSelf = Assembly.GetExecutingAssembly().GetManifestResourceStream("MacDockUninstall.exe"))
+        using (Stream? uninstaller = Assembly.GetExecutingAssembly().GetManifestResourceStream("MacDockUninstall.exe"))
         {
             // If the resource is absent no uninstaller is written and the install goes on.
-            if (setupSelf != null)
+            if (uninstaller != null)
             {
                 using var fs = File.Create(Path.Combine(opt.Dir, InstallInfo.UninstallerName));
-                setupSelf.CopyTo(fs);
+                uninstaller.CopyTo(fs);
                 log?.Invoke("已放置卸载程序 " + InstallInfo.UninstallerName);
             }
         }
